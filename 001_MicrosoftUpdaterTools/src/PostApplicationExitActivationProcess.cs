@@ -10,7 +10,6 @@ namespace Microsoft.Updater.Tools
     /// Process that active application activation process in second
     /// console execution
     /// </summary>
-    [Obsolete("Broken when porting, Not tested")]
     public class PostApplicationExitActivationProcess
     {
         /// <summary>
@@ -42,7 +41,7 @@ namespace Microsoft.Updater.Tools
             }
 
             // Wait for process to exit
-            waitProcess.WaitForExit();
+            while (!waitProcess.HasExited) Thread.Sleep(100);
 
             // Now we can resume the activation of any updates (ie the activation process is
             // considered in PreExit state until triggering process really shutdown.

@@ -51,7 +51,8 @@ namespace DotUpdater.WaitExec
 				{
 					// Throws if the process already exited, which counts as done.
 					Process p = Process.GetProcessById(pid);
-					p.WaitForExit();
+					while (!p.HasExited)
+						Thread.Sleep(100);
 				}
 				catch
 				{ }
@@ -66,6 +67,11 @@ namespace DotUpdater.WaitExec
 				String folder = Path.GetDirectoryName(restartMeExec);
 				WaitFolderIsUnlocked(folder);
 			}
+
+			// Quoted, so an argument that holds a space reaches the program whole.
+			for (Int32 i = arg; i < args.Length; i++)
+				if (args[i].Contains(" "))
+					args[i] = "\"" + args[i] + "\"";
 
 			String cmd = String.Join(" ", args, arg, args.Length - arg);
 
