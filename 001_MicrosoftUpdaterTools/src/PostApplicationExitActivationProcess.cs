@@ -26,7 +26,7 @@ namespace Microsoft.Updater.Tools
             int waitProcessId = int.Parse(args[0]);
             String applicationName = args[1];
 
-            Mutex mutex = new Mutex(true, string.Format(CultureInfo.InvariantCulture,"WaitApplication_{0}", applicationName));
+            Mutex mutex = new Mutex(false, string.Format(CultureInfo.InvariantCulture,"WaitApplication_{0}", applicationName));
             // Wait for our turn to run 
             mutex.WaitOne();
 
@@ -37,6 +37,7 @@ namespace Microsoft.Updater.Tools
             }
             catch
             {                                
+                mutex.ReleaseMutex();
                 return;
             }
 

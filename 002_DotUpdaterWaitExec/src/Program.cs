@@ -40,7 +40,7 @@ namespace DotUpdater.WaitExec
                 catch { }
             }
 
-            bool mutexCreated = true;
+            bool mutexCreated = false;
             Mutex mutex = new Mutex(mutexCreated,
                 string.Format(CultureInfo.InvariantCulture, "WaitApplication_{0}", pid));
 
@@ -50,7 +50,8 @@ namespace DotUpdater.WaitExec
             try
             {
                 Process parentProcess = Process.GetProcessById(pid);
-                parentProcess.WaitForExit();
+                while (!parentProcess.HasExited)
+                    Thread.Sleep(100);
             }
             catch
             {
@@ -59,8 +60,11 @@ namespace DotUpdater.WaitExec
 
             mutex.ReleaseMutex();
 
-            // Arguments are joined with single spaces without quoting, so an argument containing
-            // spaces splits apart.
+            // Quoted, so an argument containing spaces reaches the program whole.
+            for (int i = pos; i < args.Length; i++)
+                if (args[i].Contains(" "))
+                    args[i] = "\"" + args[i] + "\"";
+
             string arguments = string.Join(" ", args, pos, args.Length - pos);
 
             StartProcess(args[pos-1], arguments, true);

@@ -43,7 +43,7 @@ namespace DotUpdater.WaitExec
 			}
 
 			// Named by pid, so helpers waiting on one process take turns.
-			using(Mutex m = new Mutex(true, String.Format(CultureInfo.InvariantCulture, "WaitApplication_{0}", pid)))
+			using(Mutex m = new Mutex(false, String.Format(CultureInfo.InvariantCulture, "WaitApplication_{0}", pid)))
 			{
 				m.WaitOne();
 
