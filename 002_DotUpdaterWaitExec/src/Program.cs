@@ -40,8 +40,7 @@ namespace DotUpdater.WaitExec
                 catch { }
             }
 
-            bool mutexCreated = false;
-            Mutex mutex = new Mutex(mutexCreated,
+            Mutex mutex = new Mutex(false,
                 string.Format(CultureInfo.InvariantCulture, "WaitApplication_{0}", pid));
 
             // Named per PID, so helpers waiting on the same process run their updates one after
