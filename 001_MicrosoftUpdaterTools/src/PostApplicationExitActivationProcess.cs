@@ -46,7 +46,7 @@ namespace Microsoft.Updater.Tools
 
             // Now we can resume the activation of any updates (ie the activation process is
             // considered in PreExit state until triggering process really shutdown.
-            Updater updater = new Updater((Logger)null, "http://updates.example/builds/update.rss");
+            Updater updater = new Updater(null, "http://updates.example/builds/update.rss");
             updater.Load();
             updater.ResumePendingUpdates();
             
